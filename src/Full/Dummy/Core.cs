@@ -81,6 +81,10 @@ namespace Selvovan.Standoff.Core
     }
   }
 
+  public abstract class BaseEvent
+  {
+  }
+
   [Token(Token = "0x2000006")]
   public class EventPublisher
   {
