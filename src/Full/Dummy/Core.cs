@@ -3,6 +3,7 @@ using Il2CppDummyDll;
 using JetBrains.Annotations;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -16,7 +17,7 @@ namespace Selvovan.Standoff.Core
     [Address(RVA = "0x1038C78", Offset = "0x1038C78", VA = "0x1038C78")]
     public static byte[] ToArray(this BinaryStream binaryStream)
     {
-      return null;
+      return binaryStream.Buffer[..binaryStream.Length];
     }
   }
 
@@ -39,45 +40,57 @@ namespace Selvovan.Standoff.Core
     [Address(RVA = "0x1038D14", Offset = "0x1038D14", VA = "0x1038D14")]
     public static int RoundedPercentageDifference(this decimal original, decimal comparable)
     {
-      int n;
-      n = default(int);
-      return n;
+      return original == 0m ? 0 : (int)Math.Round((original - comparable) / original * 100m, MidpointRounding.AwayFromZero);
     }
 
     [Token(Token = "0x6000004")]
     [Address(RVA = "0x1038FB0", Offset = "0x1038FB0", VA = "0x1038FB0")]
     public static bool HasDecimal(this decimal @decimal)
     {
-      bool n;
-      n = default(bool);
-      return n;
+      return decimal.Truncate(@decimal) != @decimal;
     }
 
     [Token(Token = "0x6000005")]
     [Address(RVA = "0x1039164", Offset = "0x1039164", VA = "0x1039164")]
     public static string ToLocalizedPriceN0Format(this decimal @decimal, string localizedPriceTemplate)
     {
-      return null;
+      return @decimal.ToLocalizedString(localizedPriceTemplate, "N0");
     }
 
     [Token(Token = "0x6000006")]
     [Address(RVA = "0x1039AEC", Offset = "0x1039AEC", VA = "0x1039AEC")]
     public static string ToLocalizedPriceN2Format(this decimal @decimal, string localizedPriceTemplate)
     {
-      return null;
+      return @decimal.ToLocalizedString(localizedPriceTemplate, "N2");
     }
 
     [Token(Token = "0x6000007")]
     [Address(RVA = "0x1039214", Offset = "0x1039214", VA = "0x1039214")]
     private static string ToLocalizedString(this decimal @decimal, string localizedTemplate, string format)
     {
-      return null;
+      Match number = regexAllDigits.Match(localizedTemplate ?? string.Empty);
+      if (!number.Success)
+      {
+        return @decimal.ToString(format, CultureInfo.InvariantCulture);
+      }
+      Match decimalSeparator = regexLocalizedDecimalN2.Match(number.Value);
+      string integerPart = decimalSeparator.Success ? number.Value.Substring(0, decimalSeparator.Index) : number.Value;
+      Match groupSeparator = regexAllNotDigits.Match(integerPart);
+      NumberFormatInfo numberFormat = new NumberFormatInfo
+      {
+        NumberDecimalSeparator = decimalSeparator.Success ? decimalSeparator.Value : ".",
+        NumberGroupSeparator = groupSeparator.Success ? groupSeparator.Value : string.Empty
+      };
+      return localizedTemplate.Substring(0, number.Index) + @decimal.ToString(format, numberFormat) + localizedTemplate.Substring(number.Index + number.Length);
     }
 
     [Token(Token = "0x6000008")]
     [Address(RVA = "0x1039B9C", Offset = "0x1039B9C", VA = "0x1039B9C")]
     static DecimalExtensions()
     {
+      regexLocalizedDecimalN2 = new Regex(@"\D(?=\d{2}$)");
+      regexAllDigits = new Regex(@"\d(.*\d)?");
+      regexAllNotDigits = new Regex(@"\D+");
     }
   }
 
@@ -255,39 +268,35 @@ namespace Selvovan.Standoff.Core
     [Address(RVA = "0x1039E34", Offset = "0x1039E34", VA = "0x1039E34")]
     public static int GetBulletOrDefaultLayerMask()
     {
-      int n;
-      n = default(int);
-      return n;
+      return UseBulletLayer ? BulletLayerMask : DefaultLayerMask;
     }
 
     [Token(Token = "0x6000016")]
     [Address(RVA = "0x1039EA4", Offset = "0x1039EA4", VA = "0x1039EA4")]
     public static int GetDynamicOcclusionOrDefaultMask()
     {
-      int n;
-      n = default(int);
-      return n;
+      return UseDynamicOcclusionLayer ? DynamicOcclusionMask : DefaultLayerMask;
     }
 
     [Token(Token = "0x6000017")]
     [Address(RVA = "0x1039F14", Offset = "0x1039F14", VA = "0x1039F14")]
     public static string GetBulletOrDefaultLayerName()
     {
-      return null;
+      return UseBulletLayer ? BulletLayerName : DefaultLayerName;
     }
 
     [Token(Token = "0x6000018")]
     [Address(RVA = "0x1039FBC", Offset = "0x1039FBC", VA = "0x1039FBC")]
     public static string GetDynamicOcclusionOrDefaultLayerName()
     {
-      return null;
+      return UseDynamicOcclusionLayer ? DynamicOcclusionLayerName : DefaultLayerName;
     }
 
     [Token(Token = "0x6000019")]
     [Address(RVA = "0x103A064", Offset = "0x103A064", VA = "0x103A064")]
     public static string GetVisibilityObstructorOrDynamicOcclusionLayerName()
     {
-      return null;
+      return UseDynamicOcclusionLayerAsVisibilityObstructorLayer ? GetDynamicOcclusionOrDefaultLayerName() : VisibilityObstructorLayerName;
     }
 
     [Token(Token = "0x600001B")]
@@ -408,9 +417,7 @@ namespace Selvovan.Standoff.Core
       [Token(Token = "0x600002B")]
       get
       {
-        bool n;
-        n = default(bool);
-        return n;
+        return _hasValue;
       }
     }
 
@@ -421,20 +428,21 @@ namespace Selvovan.Standoff.Core
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
       get
       {
-        return null;
+        return _value;
       }
     }
 
     [Token(Token = "0x600002D")]
     private MonoBehaviourRef(T value)
     {
-      this = default(MonoBehaviourRef<T>);
+      _value = value;
+      _hasValue = value != null;
     }
 
     [Token(Token = "0x600002E")]
     public static implicit operator MonoBehaviourRef<T>(T value)
     {
-      return default(MonoBehaviourRef<T>);
+      return new MonoBehaviourRef<T>(value);
     }
   }
 
