@@ -104,16 +104,19 @@ namespace Selvovan.Standoff.Core
     [Token(Token = "0x600000E")]
     public static void Publish<T>([NotNull] T @event) where T : BaseEvent
     {
+      MonoMessageBus.Instance.Publish(@event);
     }
 
     [Token(Token = "0x600000F")]
     public static void Subscribe<T>([NotNull] Action<T> handler) where T : BaseEvent
     {
+      MonoMessageBus.Instance.Subscribe(handler);
     }
 
     [Token(Token = "0x6000010")]
     public static void Unsubscribe<T>([NotNull] Action<T> handler) where T : BaseEvent
     {
+      MonoMessageBus.Instance.Unsubscribe(handler);
     }
   }
 
@@ -321,19 +324,54 @@ namespace Selvovan.Standoff.Core
     [FieldOffset(Offset = "0x10")]
     private readonly Dictionary<Type, IHandlerInfo> handlers;
 
+    public MessageBus(Action<Exception> onCatchUnhandledException = null, bool throwIfReSubscription = false)
+    {
+      _onCatchUnhandledException = onCatchUnhandledException;
+      _throwIfReSubscription = throwIfReSubscription;
+      handlers = new Dictionary<Type, IHandlerInfo>();
+    }
+
     [Token(Token = "0x600001D")]
     public void Subscribe<T>(Action<T> handler)
     {
+      if (!handlers.TryGetValue(typeof(T), out IHandlerInfo handlerInfo))
+      {
+        handlerInfo = new HandlerInfo<T>(_onCatchUnhandledException);
+        handlers.Add(typeof(T), handlerInfo);
+      }
+      HandlerInfo<T> typedHandlerInfo = (HandlerInfo<T>)handlerInfo;
+      if (typedHandlerInfo.HasAction(handler))
+      {
+        if (_throwIfReSubscription)
+        {
+          throw new InvalidOperationException($"The handler is already subscribed to {typeof(T)}.");
+        }
+        return;
+      }
+      typedHandlerInfo.Add(handler);
     }
 
     [Token(Token = "0x600001E")]
     public void Unsubscribe<T>(Action<T> handler)
     {
+      if (handlers.TryGetValue(typeof(T), out IHandlerInfo handlerInfo))
+      {
+        HandlerInfo<T> typedHandlerInfo = (HandlerInfo<T>)handlerInfo;
+        typedHandlerInfo.Remove(handler);
+        if (!typedHandlerInfo.HasActions())
+        {
+          handlers.Remove(typeof(T));
+        }
+      }
     }
 
     [Token(Token = "0x600001F")]
     public void Publish<T>(T message)
     {
+      if (handlers.TryGetValue(typeof(T), out IHandlerInfo handlerInfo))
+      {
+        handlerInfo.Invoke(message);
+      }
     }
 
     [Token(Token = "0x200000A")]
@@ -362,40 +400,81 @@ namespace Selvovan.Standoff.Core
       [FieldOffset(Offset = "0x0")]
       private bool invokeProcess;
 
+      public HandlerInfo(Action<Exception> onCatchException)
+      {
+        _onCatchException = onCatchException;
+        actions = new List<Action<T>>();
+        removed = new List<Action<T>>();
+      }
+
       [Token(Token = "0x6000022")]
       public void Invoke(object value)
       {
+        Invoke((T)value);
       }
 
       [Token(Token = "0x6000023")]
       public void Add(Action<T> action)
       {
+        if (!removed.Remove(action))
+        {
+          actions.Add(action);
+        }
       }
 
       [Token(Token = "0x6000024")]
       public void Remove(Action<T> action)
       {
+        if (invokeProcess)
+        {
+          removed.Add(action);
+        }
+        else
+        {
+          actions.Remove(action);
+        }
       }
 
       [Token(Token = "0x6000025")]
       public bool HasActions()
       {
-        bool n;
-        n = default(bool);
-        return n;
+        return actions.Exists(action => !removed.Contains(action));
       }
 
       [Token(Token = "0x6000026")]
       public bool HasAction(Action<T> action)
       {
-        bool n;
-        n = default(bool);
-        return n;
+        return actions.Contains(action) && !removed.Contains(action);
       }
 
       [Token(Token = "0x6000027")]
       private void Invoke(T value)
       {
+        invokeProcess = true;
+        try
+        {
+          foreach (Action<T> action in actions.ToArray())
+          {
+            if (!HasAction(action))
+            {
+              continue;
+            }
+            try
+            {
+              action(value);
+            }
+            catch (Exception exception) when (_onCatchException != null)
+            {
+              _onCatchException(exception);
+            }
+          }
+        }
+        finally
+        {
+          invokeProcess = false;
+          actions.RemoveAll(removed.Contains);
+          removed.Clear();
+        }
       }
     }
   }
@@ -457,6 +536,11 @@ namespace Selvovan.Standoff.Core
     [FieldOffset(Offset = "0x0")]
     private static MonoMessageBus _instance;
 
+    public MonoMessageBus()
+    {
+      _messageBus = new MessageBus(Debug.LogException);
+    }
+
     [Token(Token = "0x17000003")]
     public static MonoMessageBus Instance
     {
@@ -464,7 +548,11 @@ namespace Selvovan.Standoff.Core
       [Address(RVA = "0x103A2BC", Offset = "0x103A2BC", VA = "0x103A2BC")]
       get
       {
-        return null;
+        if (_instance == null)
+        {
+          new GameObject(nameof(MonoMessageBus)).AddComponent<MonoMessageBus>();
+        }
+        return _instance;
       }
     }
 
@@ -472,21 +560,25 @@ namespace Selvovan.Standoff.Core
     [Address(RVA = "0x103A428", Offset = "0x103A428", VA = "0x103A428")]
     private void Awake()
     {
+      _instance = this;
     }
 
     [Token(Token = "0x6000031")]
     public void Publish<T>(T message)
     {
+      _messageBus.Publish(message);
     }
 
     [Token(Token = "0x6000032")]
     public void Subscribe<T>(Action<T> handler)
     {
+      _messageBus.Subscribe(handler);
     }
 
     [Token(Token = "0x6000033")]
     public void Unsubscribe<T>(Action<T> handler)
     {
+      _messageBus.Unsubscribe(handler);
     }
   }
 
