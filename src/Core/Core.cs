@@ -178,7 +178,7 @@ namespace Selvovan.Standoff.Core
     public const int DecalsLayer = 23;
 
     [Token(Token = "0x400001A")]
-    public const int VisibilityObstrucor = 24;
+    public const int VisibilityObstructor = 24;
 
     [Token(Token = "0x400001B")]
     public const int GrenadeDynamicCollision = 25;
